@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace Ralmetor.Core.Ipc;
+
+public sealed record IpcResponse(bool Ok, JsonElement? Data, string? Error);
