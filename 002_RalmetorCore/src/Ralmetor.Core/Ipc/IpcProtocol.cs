@@ -16,6 +16,12 @@ public static class IpcProtocol
     {
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
+
+    public static IpcRequest Request(string type, object? payload) => new()
+    {
+        Type = type,
+        Payload = payload is null ? null : JsonSerializer.SerializeToElement(payload, payload.GetType(), Json),
+    };
 }
 
 public sealed class IpcRequest

@@ -196,7 +196,7 @@ public sealed class NodeStore
         Restrict(CaPath);
     }
 
-    public (string certPem, string caPem)? LoadCertificates()
+    public (string CertificatePem, string CaPem)? LoadCertificates()
     {
         if (!File.Exists(CertPath) || !File.Exists(CaPath))
         {
