@@ -95,7 +95,8 @@ public sealed class StubState
         _nodes = File.Exists(_nodesPath)
             ? JsonSerializer.Deserialize<List<StubNode>>(File.ReadAllText(_nodesPath))!.ToDictionary(n => n.NodeId)
             : new Dictionary<string, StubNode>();
-        _accounts = JsonSerializer.Deserialize<List<StubAccount>>(File.ReadAllText(Path.Combine(contentRoot, settings.AccountsFile)))!;
+        _accounts = JsonSerializer.Deserialize<List<StubAccount>>(File.ReadAllText(Path.Combine(contentRoot, settings.AccountsFile)),
+            new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip })!;
         ConsentText = File.ReadAllText(Path.Combine(contentRoot, settings.ConsentFile));
         ConsentSha256 = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(ConsentText)));
     }

@@ -34,7 +34,7 @@ public sealed class LimitsTests
             PauseOnSystemLoad = false,
             Schedule = new NodeSchedule { Enabled = true, Timezone = "UTC", Windows = { new ScheduleWindowModel { Start = "22:00", End = "06:00", Weekdays = { 1, 5 } } } },
         };
-        var wire = Limits.Parser.ParseFrom(new UpdateLimits { Limits = limits.ToProto() }.ToByteArray().AsSpan(2).ToArray());
+        var wire = UpdateLimits.Parser.ParseFrom(new UpdateLimits { Limits = limits.ToProto() }.ToByteArray()).Limits;
         var back = NodeLimits.FromProto(wire);
         Assert.Equal(System.Text.Json.JsonSerializer.Serialize(limits), System.Text.Json.JsonSerializer.Serialize(back));
         Assert.Contains("CsrPem", new RenewRequest { CsrPem = "x" }.ToString(), StringComparison.OrdinalIgnoreCase);
@@ -96,7 +96,7 @@ public sealed class NetGuardTests
     public async Task DevAllowed_opens_only_its_own_prefix()
     {
         Assert.False(NetGuard.IsPermitted(IPAddress.Loopback));
-        await Assert.ThrowsAsync<DestinationRejectedException>(() => NetGuard.ResolveSafeAsync("localhost.example", default));
+        await Assert.ThrowsAsync<DestinationRejectedException>(() => NetGuard.ResolveSafeAsync("127.0.0.9", default));
         NetGuard.DevAllowed = [NetGuard.ParsePrefix("127.0.0.0/8")];
         try
         {
