@@ -17,7 +17,7 @@ builder.Services.AddHostedService<NodeService>();
 // Operator's dev/test allowance: comma-separated CIDRs that NetGuard lets through although non-public.
 NetGuard.DevAllowed = (builder.Configuration["RALMETOR_DEV_ALLOW"] ?? "")
     .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-    .Select(c => ((System.Net.IPAddress Addr, int Bits))NetGuard.ParsePrefix(c))
+    .Select(NetGuard.ParsePrefix)
     .ToArray();
 
 builder.Build().Run();
