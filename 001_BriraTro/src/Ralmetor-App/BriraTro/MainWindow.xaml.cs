@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         ServiceError.Visibility = s == null ? Visibility.Visible : Visibility.Collapsed;
         ServiceErrorText.Text = error ?? "";
 
-        if (s == null) { ShowOnly(null); return; }
+        if (s == null) { _onboarding = false; ShowOnly(null); return; }
 
         if (!s.Registered)
         {
@@ -65,6 +65,7 @@ public partial class MainWindow : Window
             return;
         }
 
+        if (_onboarding && LoginView.Visibility == Visibility.Visible) return; // sign-in for removing the device
         _onboarding = false;
         NavPanel.IsEnabled = true;
         var view = _view switch
