@@ -47,6 +47,7 @@ public class GatewayService(StubState state, ILogger<GatewayService> log)
             SharingEnabled = node.SharingEnabled,
             PublicIp = session.PeerIp,
             CountryCode = state.Settings.Country,
+            MonthBytesUsed = state.CountMonthBytes(node, 0),
             Limits = node.Limits.ToProto(),
             ActiveConnections = session.LastHeartbeat?.ActiveConnections ?? 0,
         },
@@ -85,12 +86,12 @@ public class GatewayService(StubState state, ILogger<GatewayService> log)
                         break;
                     case NodeMessage.MsgOneofCase.SetSharing:
                         node.SharingEnabled = msg.SetSharing.Enabled;
-                        state.Save(node);
+                        state.Update(node);
                         await session.SendAsync(StateOf(node, session));
                         break;
                     case NodeMessage.MsgOneofCase.UpdateLimits:
                         node.Limits = NodeLimits.FromProto(msg.UpdateLimits.Limits);
-                        state.Save(node);
+                        state.Update(node);
                         await session.SendAsync(StateOf(node, session));
                         break;
                     case NodeMessage.MsgOneofCase.Pong:
@@ -120,6 +121,13 @@ public class GatewayService(StubState state, ILogger<GatewayService> log)
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(state.Settings.PingSeconds));
         while (await timer.WaitForNextTickAsync(session.Cancel.Token))
         {
+            if (session.RoundTripNanos < 0)
+            {
+                log.LogWarning("node {Node} did not answer the last ping", session.Node.DisplayId);
+                await session.Cancel.CancelAsync();
+                return;
+            }
+            session.RoundTripNanos = -1;
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1_000_000;
             await session.SendAsync(new GatewayMessage { Ping = new Ping { UnixNanos = now } });
         }

@@ -69,6 +69,7 @@ public sealed class ProxyServer(StubState state, ILogger<ProxyServer> log) : Bac
                     while ((n = await stream.ReadAsync(buf, ct)) > 0)
                     {
                         await relay.ToNode.WriteAsync(new Frame { Data = ByteString.CopyFrom(buf, 0, n) }, ct);
+                        state.CountMonthBytes(session.Node, n);
                     }
                     await relay.ToNode.WriteAsync(new Frame { Close = new Close { Reason = "client closed" } }, ct);
                 }, ct);
@@ -77,6 +78,7 @@ public sealed class ProxyServer(StubState state, ILogger<ProxyServer> log) : Bac
                     if (relay.FromNode.Current.KindCase == Frame.KindOneofCase.Data)
                     {
                         await stream.WriteAsync(relay.FromNode.Current.Data.Memory, ct);
+                        state.CountMonthBytes(session.Node, relay.FromNode.Current.Data.Length);
                     }
                 }
                 client.Client.Shutdown(SocketShutdown.Send);

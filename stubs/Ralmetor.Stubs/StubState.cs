@@ -1,5 +1,6 @@
 // Stand-in (not the real Ralmetor service): accounts, tokens, nodes and live tunnel sessions of the stub.
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -44,6 +45,8 @@ public sealed class StubNode
     [JsonPropertyName("limits")] public NodeLimits Limits { get; set; } = new();
     [JsonPropertyName("sharing_enabled")] public bool SharingEnabled { get; set; }
     [JsonPropertyName("revoked")] public bool Revoked { get; set; }
+    [JsonPropertyName("month")] public string Month { get; set; } = "";
+    [JsonPropertyName("month_bytes")] public long MonthBytes { get; set; }
 }
 
 /// <summary>A node's open Control stream; writes are serialised.</summary>
@@ -55,6 +58,7 @@ public sealed class NodeSession(StubNode node, string peerIp, IServerStreamWrite
     public string PeerIp => peerIp;
     public CancellationTokenSource Cancel => cts;
     public Heartbeat? LastHeartbeat { get; set; }
+    /// <summary>The last Pong's round trip; -1 while a Ping is unanswered.</summary>
     public long RoundTripNanos { get; set; }
 
     public async Task SendAsync(GatewayMessage m)
@@ -173,12 +177,34 @@ public sealed class StubState
         }
     }
 
+    /// <summary>Keeps a change to a node that still exists: a deleted node stays deleted.</summary>
+    public void Update(StubNode node)
+    {
+        lock (_lock)
+        {
+            if (_nodes.ContainsKey(node.NodeId)) Write();
+        }
+    }
+
     public void Remove(string id)
     {
         lock (_lock)
         {
             _nodes.Remove(id);
             Write();
+        }
+    }
+
+    /// <summary>Counts bytes relayed through the node and keeps them; returns the current month's count (a new month starts at 0).</summary>
+    public long CountMonthBytes(StubNode node, long relayed)
+    {
+        var month = DateTimeOffset.UtcNow.ToString("yyyy-MM", CultureInfo.InvariantCulture);
+        lock (_lock)
+        {
+            if (node.Month != month) (node.Month, node.MonthBytes) = (month, 0);
+            node.MonthBytes += relayed;
+            if (relayed > 0) Update(node);
+            return node.MonthBytes;
         }
     }
 
