@@ -232,6 +232,7 @@ public sealed class NodeAgent : IAsyncDisposable
             MaxReceiveMessageSize = 1 << 20,
             MaxSendMessageSize = 1 << 20,
             DisposeHttpClient = true,
+            ThrowOperationCanceledOnCancellation = true,   // RunLoopAsync ends on OperationCanceledException
         });
     }
 
@@ -464,6 +465,7 @@ public sealed class NodeAgent : IAsyncDisposable
                     Open = new OpenResult { ConnId = open.ConnId, Ok = false, Error = ex.Message },
                 }, cts.Token);
                 await call.RequestStream.CompleteAsync();
+                await call.ResponseStream.MoveNext(cts.Token);   // disposing an unfinished call would reset it
             }
             catch (Exception) { /* ignore */ }
         }
