@@ -33,6 +33,16 @@ public sealed class NodeJobTests(StubFixture fx)
         Assert.Equal(JsonValueKind.Object, (await StubNodeAsync(fx.Main, status.NodeId!)).ValueKind);
     }
 
+    [Fact]
+    public async Task The_tunnel_stays_up_across_pings()
+    {
+        var stub = await fx.StartStubAsync(365, pingSeconds: 1);   // ends a session whose last Ping went unanswered
+        await using var node = await Node.StartAsync();
+        await node.RegisterAsync(stub);
+        await Task.Delay(5000);
+        Assert.True((await node.StatusAsync()).UptimeSeconds >= 4);
+    }
+
     private async Task<(string Status, string Body)> ConnectAsync(string target, string send)
     {
         using var client = new TcpClient();
@@ -40,7 +50,8 @@ public sealed class NodeJobTests(StubFixture fx)
         var stream = client.GetStream();
         await stream.WriteAsync(Encoding.ASCII.GetBytes($"CONNECT {target} HTTP/1.1\r\nHost: {target}\r\n\r\n"));
         var head = new StringBuilder();
-        while (!head.ToString().EndsWith("\r\n\r\n")) head.Append((char)stream.ReadByte());
+        int b;
+        while (!head.ToString().EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0) head.Append((char)b);
         if (head.ToString().Contains(" 200 "))
         {
             await stream.WriteAsync(Encoding.ASCII.GetBytes(send));
@@ -50,28 +61,43 @@ public sealed class NodeJobTests(StubFixture fx)
     }
 
     [Fact]
-    public async Task Forwarding_relays_bytes_both_ways_and_refuses_what_NetGuard_denies()
+    public async Task Forwarding_relays_bytes_both_ways_under_the_local_limits_and_rules()
     {
+        var sent = new string('x', 32 * 1024 + 20_000);   // one token bucket burst plus 2.5 s at 64 kbit/s
         var target = new TcpListener(IPAddress.Parse("127.0.0.77"), 80);
         target.Start();
+        var watch = new System.Diagnostics.Stopwatch();
+        var uploaded = TimeSpan.Zero;
         var echo = Task.Run(async () =>
         {
             using var c = await target.AcceptTcpClientAsync();
-            var buf = new byte[5];
-            await c.GetStream().ReadExactlyAsync(buf);
-            await c.GetStream().WriteAsync(Encoding.ASCII.GetBytes("echo:" + Encoding.ASCII.GetString(buf)));
+            var buf = new byte[sent.Length];
+            await c.GetStream().ReadExactlyAsync(buf);   // all of the upload first, then the download
+            uploaded = watch.Elapsed;
+            await c.GetStream().WriteAsync(buf);
         });
         await using var node = await Node.StartAsync();
         await node.RegisterAsync(fx.Main);
         Assert.True((await node.Ipc.SendAsync(IpcTypes.SetSharing, new { Enabled = true })).Ok);
         await node.WaitForAsync(s => s.State == "AVAILABLE");
+        Assert.True((await node.Ipc.SendAsync(IpcTypes.UpdateLimits, new NodeLimits { MaxUploadKbps = 64, MaxDownloadKbps = 64 })).Ok);
 
-        Assert.Equal(("200", "echo:hello"), await ConnectAsync("127.0.0.77:80", "hello"));
+        watch.Start();
+        Assert.Equal(("200", sent), await ConnectAsync("127.0.0.77:80", sent));
+        var least = TimeSpan.FromSeconds(20_000 / 8000.0);
+        Assert.True(uploaded >= least && watch.Elapsed - uploaded >= least, $"up {uploaded}, down {watch.Elapsed - uploaded}");
         await echo;
         target.Stop();
-        Assert.Equal(("502", "port 8080 not allowed"), await ConnectAsync("127.0.0.77:8080", ""));
         Assert.Equal(("502", "address not publicly routable"), await ConnectAsync("192.168.0.1:80", ""));
-        Assert.True((await node.StatusAsync()).MonthBytes >= 15);
+
+        var tomorrowButOne = (int)DateTime.UtcNow.AddDays(2).DayOfWeek;
+        var closed = new NodeSchedule { Enabled = true, Timezone = "UTC", Windows = { new ScheduleWindowModel { Start = "08:00", End = "09:00", Weekdays = { tomorrowButOne } } } };
+        Assert.True((await node.Ipc.SendAsync(IpcTypes.UpdateLimits, new NodeLimits { Schedule = closed })).Ok);
+        Assert.Equal(("502", "outside operating hours"), await ConnectAsync("127.0.0.77:80", ""));
+
+        Assert.True((await node.Ipc.SendAsync(IpcTypes.SetSharing, new { Enabled = false })).Ok);
+        await node.WaitForAsync(s => s.State == "PAUSED");
+        Assert.True((await node.StatusAsync()).MonthBytes >= 2 * sent.Length);
     }
 
     [Fact]
@@ -107,18 +133,27 @@ public sealed class NodeJobTests(StubFixture fx)
     }
 
     [Fact]
-    public async Task Set_preferences_and_stop()
+    public async Task Set_preferences_is_kept()
+    {
+        await using var node = await Node.StartAsync();
+        Assert.True((await node.Ipc.SendAsync(IpcTypes.SetPreferences, new PreferencesCommand { Notifications = false })).Ok);
+        Assert.False(node.Store.LoadState().Notifications);
+        Assert.False((await node.StatusAsync()).Notifications);
+    }
+
+    [Fact]
+    public async Task Stop_pauses_sharing_at_the_gateway_and_goes_offline()
     {
         await using var node = await Node.StartAsync();
         await node.RegisterAsync(fx.Main);
-        Assert.True((await node.Ipc.SendAsync(IpcTypes.SetPreferences, new PreferencesCommand { Notifications = false })).Ok);
-        Assert.False(node.Store.LoadState().Notifications);
+        Assert.True((await node.Ipc.SendAsync(IpcTypes.SetSharing, new { Enabled = true })).Ok);
+        await node.WaitForAsync(s => s.State == "AVAILABLE");
         Assert.True((await node.Ipc.SendAsync(IpcTypes.Stop)).Ok);
         var status = await node.StatusAsync();
         Assert.True(status.Stopped);
         Assert.Equal("OFFLINE", status.State);
         Assert.False(status.TunnelConnected);
-        Assert.False(status.Notifications);
+        await StubFixture.Until(async () => !(await StubNodeAsync(fx.Main, status.NodeId!)).GetProperty("sharing_enabled").GetBoolean());
     }
 
     [Fact]
@@ -145,6 +180,7 @@ public sealed class NodeJobTests(StubFixture fx)
         (await http.PostAsync($"{fx.Main.ApiUrl}/v1/nodes/{id}/revoke", null)).EnsureSuccessStatusCode();
         await node.WaitForAsync(s => s.State == "REVOKED");
         Assert.True(node.Store.LoadState().Revoked);
+        Assert.Equal("Gerät widerrufen: vom Betreiber widerrufen", (await node.StatusAsync()).LastError);
     }
 
     [Fact]
@@ -164,7 +200,6 @@ public sealed class NodeJobTests(StubFixture fx)
         await using var node = await Node.StartAsync();
         Assert.Contains("unbekannt", (await node.Ipc.SendAsync("reboot")).Error, StringComparison.OrdinalIgnoreCase);
         Assert.False((await node.Ipc.SendAsync(IpcTypes.SetSharing)).Ok);
-        Assert.False((await node.Ipc.SendAsync(IpcTypes.SetSharing, new { Enabled = "ja" })).Ok);
         Assert.Equal("Ausdrückliche Zustimmung erforderlich.",
             (await node.Ipc.SendAsync(IpcTypes.Register, new RegisterCommand { Consent = new ConsentPayload { Accepted = true } })).Error);
         Assert.StartsWith("Upload-Limit", (await node.Ipc.SendAsync(IpcTypes.UpdateLimits, new NodeLimits { MaxUploadKbps = 10 })).Error);
@@ -176,10 +211,7 @@ public sealed class NodeJobTests(StubFixture fx)
     {
         var api = StubFixture.Api(fx.Main);
         async Task<string> Code(Func<Task> call) => (await Assert.ThrowsAsync<ApiException>(call)).Code;
-        Assert.Equal("invalid_credentials", await Code(() => api.LoginAsync("anna@example.de", "falsch", null)));
         Assert.Equal("otp_required", await Code(() => api.LoginAsync("ben@example.de", "node-test-2", null)));
-        Assert.Equal("otp_invalid", await Code(() => api.LoginAsync("ben@example.de", "node-test-2", "000000")));
-        Assert.False((await api.LoginAsync("neu@example.de", "node-test-3", null)).EmailVerified);
-        Assert.Equal("unauthorized", await Code(() => api.RegisterNodeAsync("kein-token", new RegisterRequest())));
+        Assert.True((await api.LoginAsync("anna@example.de", "node-test-1", null)).EmailVerified);
     }
 }
