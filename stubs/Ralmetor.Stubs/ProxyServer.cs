@@ -87,6 +87,7 @@ public sealed class ProxyServer(StubState state, ILogger<ProxyServer> log) : Bac
             finally
             {
                 relay.Done.TrySetResult();
+                state.Update(session.Node);   // keeps the month's bytes
             }
         }
         catch (Exception ex) when (ex is IOException or SocketException or TimeoutException or OperationCanceledException or Grpc.Core.RpcException)

@@ -195,7 +195,7 @@ public sealed class StubState
         }
     }
 
-    /// <summary>Counts bytes relayed through the node and keeps them; returns the current month's count (a new month starts at 0).</summary>
+    /// <summary>Counts bytes relayed through the node; returns the current month's count (a new month starts at 0).</summary>
     public long CountMonthBytes(StubNode node, long relayed)
     {
         var month = DateTimeOffset.UtcNow.ToString("yyyy-MM", CultureInfo.InvariantCulture);
@@ -203,7 +203,6 @@ public sealed class StubState
         {
             if (node.Month != month) (node.Month, node.MonthBytes) = (month, 0);
             node.MonthBytes += relayed;
-            if (relayed > 0) Update(node);
             return node.MonthBytes;
         }
     }
