@@ -129,7 +129,7 @@ public sealed class NodeJobTests(StubFixture fx)
         var id = (await node.StatusAsync()).NodeId!;
         await StubFixture.Until(async () =>
             (await StubNodeAsync(fx.Main, id)).GetProperty("limits").GetProperty("max_upload_kbps").GetInt32() == 777);
-        Assert.Equal(2, (await node.StatusAsync()).Limits.MaxConcurrentConns);
+        await node.WaitForAsync(s => s.Limits.MaxConcurrentConns == 2);   // the connect-time StateUpdate may land after the local change
     }
 
     [Fact]
