@@ -63,7 +63,7 @@ public static class NetGuard
         var now = Environment.TickCount64;
         lock (OwnLock)
         {
-            if (now - _ownNetsAt < 60_000)
+            if (_ownNetsAt != long.MinValue && now - _ownNetsAt < 60_000)
             {
                 return _ownNets;
             }
