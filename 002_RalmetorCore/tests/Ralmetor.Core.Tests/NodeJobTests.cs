@@ -130,6 +130,14 @@ public sealed class NodeJobTests(StubFixture fx)
         await StubFixture.Until(async () =>
             (await StubNodeAsync(fx.Main, id)).GetProperty("limits").GetProperty("max_upload_kbps").GetInt32() == 777);
         await node.WaitForAsync(s => s.Limits.MaxConcurrentConns == 2);   // the connect-time StateUpdate may land after the local change
+
+        // A change made while the tunnel is down reaches the gateway when it is up again.
+        Assert.True((await node.Ipc.SendAsync(IpcTypes.Stop)).Ok);
+        Assert.True((await node.Ipc.SendAsync(IpcTypes.UpdateLimits, new NodeLimits { MaxUploadKbps = 555 })).Ok);
+        Assert.True((await node.Ipc.SendAsync(IpcTypes.SetSharing, new { Enabled = true })).Ok);
+        await StubFixture.Until(async () =>
+            (await StubNodeAsync(fx.Main, id)).GetProperty("limits").GetProperty("max_upload_kbps").GetInt32() == 555);
+        await node.WaitForAsync(s => s.TunnelConnected && s.Limits.MaxUploadKbps == 555);
     }
 
     [Fact]

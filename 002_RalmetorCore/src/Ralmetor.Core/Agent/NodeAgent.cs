@@ -50,6 +50,8 @@ public sealed class NodeAgent : IAsyncDisposable
     private DateTimeOffset? _connectedSince;
     private string? _lastError;
     private bool? _pendingSharing;
+    private NodeLimits? _pendingLimits;
+    private Task? _sampleLoop;
 
     /// <summary>Version of this client build; reported to the master for update checks.</summary>
     public static string ClientVersion =>
@@ -129,8 +131,8 @@ public sealed class NodeAgent : IAsyncDisposable
             _runCts = new CancellationTokenSource();
             var ct = _runCts.Token;
             _runTask = Task.Run(() => RunLoopAsync(ct), ct);
+            _sampleLoop ??= Task.Run(SampleLoopAsync);
         }
-        _ = Task.Run(SampleLoopAsync);
     }
 
     public async Task StopAsync()
@@ -317,7 +319,7 @@ public sealed class NodeAgent : IAsyncDisposable
                     _state.PublicIp = msg.Welcome.PublicIp;
                     NetGuard.SetOwnPublicIp(msg.Welcome.PublicIp);   // never forward to our own address
                     _state.Country = msg.Welcome.CountryCode;
-                    _state.Limits = NodeLimits.FromProto(msg.Welcome.Limits);
+                    _state.Limits = _pendingLimits ?? NodeLimits.FromProto(msg.Welcome.Limits);
                 }
                 ApplyBandwidth();
                 Save();
@@ -330,6 +332,11 @@ public sealed class NodeAgent : IAsyncDisposable
                     {
                         SetSharing = new SetSharing { Enabled = pending, Reason = "operator" },
                     }, ct);
+                }
+                if (_pendingLimits is { } limits)
+                {
+                    _pendingLimits = null;
+                    await SendControlAsync(new NodeMessage { UpdateLimits = new UpdateLimits { Limits = limits.ToProto() } }, ct);
                 }
                 break;
 
@@ -349,7 +356,8 @@ public sealed class NodeAgent : IAsyncDisposable
                 break;
 
             case GatewayMessage.MsgOneofCase.Close:
-                if (_conns.TryGetValue(msg.Close.ConnId, out var cts)) await cts.CancelAsync();
+                if (_conns.TryGetValue(msg.Close.ConnId, out var cts))
+                    try { await cts.CancelAsync(); } catch (ObjectDisposedException) { }
                 break;
 
             case GatewayMessage.MsgOneofCase.Revoked:
@@ -477,7 +485,7 @@ public sealed class NodeAgent : IAsyncDisposable
         }
         finally
         {
-            _conns.TryRemove(open.ConnId, out _);
+            _conns.TryRemove(new KeyValuePair<string, CancellationTokenSource>(open.ConnId, cts));
             socket?.Dispose();
         }
     }
@@ -616,6 +624,7 @@ public sealed class NodeAgent : IAsyncDisposable
         Save();
         if (_control is not null && _connected)
             await SendControlAsync(new NodeMessage { UpdateLimits = new UpdateLimits { Limits = limits.ToProto() } }, CancellationToken.None);
+        else _pendingLimits = limits;
     }
 
     public void SetPreferences(PreferencesCommand p)
@@ -668,6 +677,7 @@ public sealed class NodeAgent : IAsyncDisposable
                 RegisteredAt = DateTimeOffset.UtcNow,
                 Notifications = _state.Notifications,
             };
+            _pendingLimits = null;   // the registration's limits are the ones to keep
         }
         Save();
         _log.LogInformation("device registered as {Node}", result.DisplayId);
