@@ -458,7 +458,7 @@ public sealed class NodeAgent : IAsyncDisposable
                 NetGuard.CheckStatic(open.Host, open.Port), cts.Token);
             socket = await ConnectAsync(addrs, open.Port, cts.Token);
 
-            await call.RequestStream.WriteAsync(new Ralmetor.Core.Protocol.Frame
+            await call.RequestStream.WriteAsync(new Frame
             {
                 Open = new OpenResult { ConnId = open.ConnId, Ok = true, RemoteAddr = socket.RemoteEndPoint?.ToString() ?? "" },
             }, cts.Token);
@@ -468,7 +468,7 @@ public sealed class NodeAgent : IAsyncDisposable
         {
             try
             {
-                await call.RequestStream.WriteAsync(new Ralmetor.Core.Protocol.Frame
+                await call.RequestStream.WriteAsync(new Frame
                 {
                     Open = new OpenResult { ConnId = open.ConnId, Ok = false, Error = ex.Message },
                 }, cts.Token);
@@ -511,12 +511,12 @@ public sealed class NodeAgent : IAsyncDisposable
                 if (ct.IsCancellationRequested) throw;
             }
         }
-        throw last is OperationCanceledException ? new TimeoutException("connect timeout") : last ?? new SocketException(10065);
+        throw last is OperationCanceledException ? new TimeoutException("connect timeout") : last ?? new SocketException((int)SocketError.HostUnreachable);
     }
 
     /// <summary>Bidirectional byte copy with per-direction rate limiting and accounting.</summary>
     private async Task PumpAsync(
-        AsyncDuplexStreamingCall<Ralmetor.Core.Protocol.Frame, Ralmetor.Core.Protocol.Frame> call, Socket socket, CancellationToken ct)
+        AsyncDuplexStreamingCall<Frame, Frame> call, Socket socket, CancellationToken ct)
     {
         var down = Task.Run(async () =>   // target → master
         {
@@ -528,7 +528,7 @@ public sealed class NodeAgent : IAsyncDisposable
                 await _download.TakeAsync(n, ct);
                 _rx.Add(n);
                 AddMonth(n);
-                await call.RequestStream.WriteAsync(new Ralmetor.Core.Protocol.Frame { Data = ByteString.CopyFrom(buf, 0, n) }, ct);
+                await call.RequestStream.WriteAsync(new Frame { Data = ByteString.CopyFrom(buf, 0, n) }, ct);
             }
             await call.RequestStream.CompleteAsync();
         }, ct);
@@ -537,7 +537,7 @@ public sealed class NodeAgent : IAsyncDisposable
         {
             await foreach (var frame in call.ResponseStream.ReadAllAsync(ct))
             {
-                if (frame.KindCase == Ralmetor.Core.Protocol.Frame.KindOneofCase.Data)
+                if (frame.KindCase == Frame.KindOneofCase.Data)
                 {
                     var data = frame.Data.Memory;
                     await _upload.TakeAsync(data.Length, ct);
@@ -549,7 +549,7 @@ public sealed class NodeAgent : IAsyncDisposable
                         data = data[w..];
                     }
                 }
-                else if (frame.KindCase == Ralmetor.Core.Protocol.Frame.KindOneofCase.Close)
+                else if (frame.KindCase == Frame.KindOneofCase.Close)
                 {
                     socket.Shutdown(SocketShutdown.Send);
                 }
