@@ -59,7 +59,7 @@ public sealed class SystemLoad
                 var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1)
                     .Select(ulong.Parse).ToArray();
                 // Columns: user nice system idle iowait irq softirq steal ...
-                idle = parts[3] + (ulong)(parts.Length > 4 ? parts[4] : 0);
+                idle = parts[3] + (parts.Length > 4 ? parts[4] : 0);
                 total = parts.Aggregate(0ul, (a, b) => a + b);
                 return true;
             }
