@@ -1,6 +1,3 @@
-#pragma warning disable CS1591
-
-using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -118,7 +115,7 @@ public partial class MainWindow : Window
         StatusTitle.Text = title;
         StatusDetail.Text = detail;
         StatusDot.Fill = color;
-        StatusBanner.BorderBrush = s.InUse ? Res("Live") : (Brush)FindResource("Line");
+        StatusBanner.BorderBrush = s.InUse ? Res("Live") : Res("Line");
 
         ValNodeId.Text = s.DisplayId ?? "–";
         ValCountry.Text = Texts.Country(s.Country);
@@ -139,7 +136,7 @@ public partial class MainWindow : Window
 
     private void ShowOnly(UIElement? v)
     {
-        foreach (UIElement c in new UIElement[] { LoginView, ConsentView, DashboardView, SettingsView, AccountView, HelpView })
+        foreach (var c in new UIElement[] { LoginView, ConsentView, DashboardView, SettingsView, AccountView, HelpView })
             c.Visibility = ReferenceEquals(c, v) ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -222,7 +219,7 @@ public partial class MainWindow : Window
         RegisterNodeButton.IsEnabled = false;
         try
         {
-            var resp = await App.Ipc.SendAsync("register", new RegisterCommand
+            var resp = await App.Ipc.SendAsync(IpcTypes.Register, new RegisterCommand
             {
                 ApiUrl = App.Session.ApiUrl,
                 AccessToken = token,
@@ -263,10 +260,10 @@ public partial class MainWindow : Window
                 "Node aktivieren", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (ok != MessageBoxResult.Yes) return;
         }
-        await App.SafeIpc("set_sharing", new { Enabled = enable });
+        await App.SafeIpc(IpcTypes.SetSharing, new { Enabled = enable });
     }
 
-    private async void Stop_Click(object sender, RoutedEventArgs e) => await App.SafeIpc("stop");
+    private async void Stop_Click(object sender, RoutedEventArgs e) => await App.SafeIpc(IpcTypes.Stop);
 
     private void LoadSettings(NodeStatus s)
     {
@@ -320,8 +317,8 @@ public partial class MainWindow : Window
         if (problems.Count > 0) { SettingsMessage.Text = string.Join(" ", problems); return; }
 
         try { AppSession.AutostartEnabled = SetAutostart.IsChecked == true; } catch { /* best effort */ }
-        var ok1 = await App.SafeIpc("update_limits", limits);
-        var ok2 = await App.SafeIpc("set_preferences", new PreferencesCommand { Notifications = SetNotifications.IsChecked == true });
+        var ok1 = await App.SafeIpc(IpcTypes.UpdateLimits, limits);
+        var ok2 = await App.SafeIpc(IpcTypes.SetPreferences, new PreferencesCommand { Notifications = SetNotifications.IsChecked == true });
         if (ok1?.Ok == true && ok2?.Ok == true)
         {
             SettingsMessage.Foreground = Res("Live");
@@ -352,7 +349,7 @@ public partial class MainWindow : Window
             ShowOnly(LoginView);
             return;
         }
-        var resp = await App.SafeIpc("unregister", new UnregisterCommand { AccessToken = token });
+        var resp = await App.SafeIpc(IpcTypes.Unregister, new UnregisterCommand { AccessToken = token });
         if (resp?.Ok == true)
             MessageBox.Show(this, "Das Gerät wurde entfernt.", "BriraTro");
     }
