@@ -120,8 +120,8 @@ public partial class MainWindow : Window
         ValNodeId.Text = s.DisplayId ?? "–";
         ValCountry.Text = Texts.Country(s.Country);
         ValIp.Text = s.PublicIp ?? "–";
-        ValUp.Text = $"↑ {s.Limits.MaxUploadKbps / 1000.0:0.#} · ↓ {s.Limits.MaxDownloadKbps / 1000.0:0.#} Mbit/s";
-        ValDown.Text = s.InUse ? "Wird genutzt" : (s.State == "AVAILABLE" ? "Bereit" : "–");
+        ValBandwidth.Text = $"↑ {s.Limits.MaxUploadKbps / 1000.0:0.#} · ↓ {s.Limits.MaxDownloadKbps / 1000.0:0.#} Mbit/s";
+        ValUsage.Text = s.InUse ? "Wird genutzt" : (s.State == "AVAILABLE" ? "Bereit" : "–");
         ValUptime.Text = s.TunnelConnected ? Texts.Duration(s.UptimeSeconds) : "–";
 
         var sharing = s.SharingEnabled && !s.Stopped;
@@ -317,9 +317,9 @@ public partial class MainWindow : Window
         if (problems.Count > 0) { SettingsMessage.Text = string.Join(" ", problems); return; }
 
         try { AppSession.AutostartEnabled = SetAutostart.IsChecked == true; } catch { /* best effort */ }
-        var ok1 = await App.SafeIpc(IpcTypes.UpdateLimits, limits);
-        var ok2 = await App.SafeIpc(IpcTypes.SetPreferences, new PreferencesCommand { Notifications = SetNotifications.IsChecked == true });
-        if (ok1?.Ok == true && ok2?.Ok == true)
+        var limitsResp = await App.SafeIpc(IpcTypes.UpdateLimits, limits);
+        var preferencesResp = await App.SafeIpc(IpcTypes.SetPreferences, new PreferencesCommand { Notifications = SetNotifications.IsChecked == true });
+        if (limitsResp?.Ok == true && preferencesResp?.Ok == true)
         {
             SettingsMessage.Foreground = Res("Live");
             SettingsMessage.Text = "Gespeichert. Die Limits gelten ab sofort.";
